@@ -149,6 +149,7 @@ class DtuStandIn
     static void Transfer(byte key, int size, string name)
     {
         byte[] image = new byte[size];
+        appOk = false;
         int off = 0, tries = 0;
         while (off < size)
         {
