@@ -157,16 +157,26 @@ namespace A600_CAT1_04_debugger.Tests
             return b;
         }
 
+        /// <summary>
+        /// The test itself is the device: the boot start is clicked with a one-block file and
+        /// its boot_Now and handshake are read.
+        /// </summary>
+        private SerialPort BootStartOnOwnDevice()
+        {
+            rig.StopDevice();
+            var dev = new SerialPort(rig.Dir + "/dtu") { ReadTimeout = 5000 };
+            dev.Open();
+            Bin(1);
+            Click(form.btbootStart);
+            Take(dev, 8 + 42);
+            return dev;
+        }
+
         [Fact]
         public void The_device_error_lines_are_reported()
         {
-            rig.StopDevice();
-            using (var dev = new SerialPort(rig.Dir + "/dtu") { ReadTimeout = 5000 })
+            using (var dev = BootStartOnOwnDevice())
             {
-                dev.Open();
-                Bin(1);
-                Click(form.btbootStart);
-                Take(dev, 8 + 42);
                 dev.Write("error search:crc\r\n");
                 Expect(form.bootstateBox, "数据校验错误！");
                 Expect(form.bootstateBox, "不匹配的设备！");
@@ -184,14 +194,9 @@ namespace A600_CAT1_04_debugger.Tests
         [Fact]
         public void A_request_outside_the_image_is_answered_NO()
         {
-            rig.StopDevice();
             var handle = new UartControl.DataHandle();
-            using (var dev = new SerialPort(rig.Dir + "/dtu") { ReadTimeout = 5000 })
+            using (var dev = BootStartOnOwnDevice())
             {
-                dev.Open();
-                Bin(1);
-                Click(form.btbootStart);
-                Take(dev, 8 + 42);
                 var reply = new byte[52];
                 reply[0] = 0x1A; reply[1] = 0xE5; reply[2] = 0x02;
                 ushort crc = handle.CRC16(reply, 48);
