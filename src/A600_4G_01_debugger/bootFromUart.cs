@@ -555,6 +555,7 @@ namespace A600_4G_01_debugger
                 stream = new FileStream(binFileName, FileMode.Open);
                 if (stream.Length % 1026 != 0)
                 {
+                    stream.Close();
                     messagebox_show("bin文件非法！");
                     return;
                 }
@@ -565,6 +566,7 @@ namespace A600_4G_01_debugger
             }
             catch
             {
+                if (stream != null) stream.Close();
                 messagebox_show("请先选择正确的bin文件！");
                 return;
             }

@@ -60,6 +60,7 @@ namespace A600_CAT1_04_debugger
                 fs.Read(buffer, 0, (int)fs.Length);
             }
             catch {
+                fs.Close();
                 return null;
             }
             fs.Close();//关闭文件
@@ -80,6 +81,10 @@ namespace A600_CAT1_04_debugger
             int count = 0, crc, fail_c = 0;
 
             fileData = getFile(updateFile);
+            if (fileData == null) {
+                Debug("读取升级文件失败\r\n");
+                return false;
+            }
             fileSize = (uint)fileData.Length;
 
             handle.memset(txBuf, 0, 42);
@@ -242,6 +247,10 @@ namespace A600_CAT1_04_debugger
         public void update_start()
         {
             fileData = getFile(updateFile);
+            if (fileData == null) {
+                Debug("读取升级文件失败\r\n");
+                return;
+            }
             fileSize = (uint)fileData.Length;
             stop_f = false;
             Debug("开始升级\r\n");

@@ -90,6 +90,9 @@ namespace A600_CAT1_04_debugger.Tests
         [Fact]
         public void Updater_update_sends_the_image_and_shows_the_device_version()
         {
+            rig.Ui(() => form.fileBox.Text = Path.Combine(rig.Dir, "missing.bin"));
+            Click(form.btUpdate);
+            Expect(form.dbgBox, "读取升级文件失败");
             var data = Bin(3);
             Click(form.btUpdate);
             Expect(form.dbgBox, "设备当前版本: v1.0.0");
