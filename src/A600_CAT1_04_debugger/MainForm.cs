@@ -132,7 +132,7 @@ namespace A600_CAT1_04_debugger
         {
             updater u = upd = newUpdater();
             if (u == null) return;
-            new Thread(delegate () { if (u.serach_Device()) u.update_start(); }).Start();
+            new Thread(delegate () { if (u.search_Device()) u.update_start(); }).Start();
         }
         private void btUpdateStopClick_cb(object sender, EventArgs e)
         {

@@ -11,7 +11,7 @@ namespace A600_CAT1_04_debugger
         public delegate void progress_cb_t(int max, int progress);
 
         private string updateFile;          //升级文件
-        private string vresion;
+        private string version;
         private string snNumber;
 
         private byte key = 0;
@@ -41,7 +41,7 @@ namespace A600_CAT1_04_debugger
             TxBytes_cb = tx_cb;
             RxBytesLine_cb = rx_cb;
             updateFile = file;
-            vresion = ver;
+            version = ver;
             snNumber = sn;
         }
 
@@ -68,8 +68,8 @@ namespace A600_CAT1_04_debugger
             return buffer;
         }
 
-        public bool serach_Device() {
-            byte[] vreP = System.Text.Encoding.Default.GetBytes(vresion);
+        public bool search_Device() {
+            byte[] versionBytes = System.Text.Encoding.Default.GetBytes(version);
             // Layout: 1A E5, command 01, key, 32-byte version slot, size as 4 bytes little-endian,
             // then CRC16 of those 40 bytes, little-endian, for 42 in all.
             byte[] txBuf = new byte[42];
@@ -94,7 +94,7 @@ namespace A600_CAT1_04_debugger
             // The random byte is kept as the session key, and every data packet in update_start is
             // scrambled with it.
             txBuf[count++] = key = dat[0];
-            handle.memcpy(txBuf, 4, vreP, vreP.Length);
+            handle.memcpy(txBuf, 4, versionBytes, versionBytes.Length);
             count += 32;
             txBuf[count++] = (byte)(fileSize);
             txBuf[count++] = (byte)(fileSize >> 8);
@@ -322,8 +322,8 @@ namespace A600_CAT1_04_debugger
                 while (true) {
                     txbuf[bufc++] = 0x1A;
                     txbuf[bufc++] = (byte)(~txbuf[0]);
-                    txbuf[bufc++] = (byte)(4);   //命令
-                    txbuf[bufc++] = (byte)(0);   //序列号p
+                    txbuf[bufc++] = 4;   //命令
+                    txbuf[bufc++] = 0;   //序列号p
                     txbuf[bufc++] = (byte)(HaveT);
                     txbuf[bufc++] = (byte)(HaveT >> 8);
                     txbuf[bufc++] = (byte)(HaveT >> 16);
