@@ -120,8 +120,7 @@ namespace A600_4G_01_debugger
         /// </summary>
         private void messagebox_show(string msg)
         {
-            DialogResult dr = MessageBox.Show(msg);
-            if (dr == DialogResult.OK)
+            if (MessageBox.Show(msg) == DialogResult.OK)
             {
                 Thread.Sleep(1);
             }
@@ -253,7 +252,7 @@ namespace A600_4G_01_debugger
             Random random = new Random();
             searchPacket[j++] = START_BYTE0;
             searchPacket[j++] = (byte)(~START_BYTE0);
-            searchPacket[j++] = (byte)0x01;
+            searchPacket[j++] = 0x01;
             byte[] data = new byte[1];
             random.NextBytes(data);
             searchPacket[j++] = key = data[0];
@@ -314,7 +313,7 @@ namespace A600_4G_01_debugger
             }
             crc = stringHandle.CRC16(buff_rx, 48);
 
-            if (crc != ((ushort)((uint)buff_rx[48] + ((uint)buff_rx[49] << 8))))
+            if (crc != buff_rx[48] + (buff_rx[49] << 8))
             {
                 update.AppendText(bootstateBox, "数据校验错误！\r\n请重新开始\r\n");
                 bootTxString("NO");
@@ -323,7 +322,7 @@ namespace A600_4G_01_debugger
             else
             {
 
-                if (buff_rx[2] != (byte)0x02)
+                if (buff_rx[2] != 0x02)
                 {
                     update.AppendText(bootstateBox, "数据包标志错误！\r\n请重新开始\r\n");
                     bootTxString("NO");
@@ -364,7 +363,7 @@ namespace A600_4G_01_debugger
         }
         #endregion
         #region appendBytes跨线程输出16进制表示的MAC地址
-        private delegate void invokeer_t();
+        private delegate void invoker_t();
         /// <summary>
         /// Formats each byte as two hex digits followed by a space, for example {0x0A, 0xFF} gives
         /// "0A FF ", and appends the text through Invoke on the thread that owns box.
@@ -383,7 +382,7 @@ namespace A600_4G_01_debugger
                     str += ("0" + append[i].ToString("X") + " ");
                 }
             }
-            box.Invoke(new invokeer_t(
+            box.Invoke(new invoker_t(
                 delegate { box.AppendText(str); }
                 ));
         }
@@ -397,7 +396,7 @@ namespace A600_4G_01_debugger
             // Answers block requests until the device reports the total size it received; returns
             // true only when that size equals the image size, and false on a timeout, an error
             // line, a size mismatch or no loaded image.
-            ushort offst, crc, length;
+            ushort rxCrc, crc, length;
             uint lastOffst = 0;
             uint number = 0;
             // Counts consecutive requests for the same offset, reported when the device gives up.
@@ -425,7 +424,7 @@ namespace A600_4G_01_debugger
                 if ((rx[0] != START_BYTE0) ||
                 (rx[1] != (byte)(~START_BYTE0)) ||
                 (rx.Length != 14) ||
-                (rx[2] != (byte)0x03))
+                (rx[2] != 0x03))
                 {
                     if (stringFromBytes(rx).IndexOf("error search:") >= 0)
                     {
@@ -458,14 +457,13 @@ namespace A600_4G_01_debugger
                     continue;
                 }
                 crc = stringHandle.CRC16(rx, 10);
-                // offst holds the received little-endian CRC here.
-                offst = (ushort)((rx[10]) + ((rx[11]) << 8));
-                if (offst != crc)
+                rxCrc = (ushort)(rx[10] + (rx[11] << 8));
+                if (rxCrc != crc)
                 {
                     bootTxString("NO");
                     continue;
                 }
-                number = (uint)rx[4];
+                number = rx[4];
                 number |= (uint)rx[5] << 8;
                 number |= (uint)rx[6] << 16;
                 number |= (uint)rx[7] << 24;
@@ -474,7 +472,7 @@ namespace A600_4G_01_debugger
                     bootTxString("NO");
                     continue;
                 }
-                length = (ushort)rx[8];
+                length = rx[8];
                 length |= (ushort)(rx[9] << 8);
 
                 // The block must be 1 to MCU_FLASH_SECTOR_SIZE bytes and lie wholly inside the
@@ -512,8 +510,8 @@ namespace A600_4G_01_debugger
 
                 tx[0] = START_BYTE0;
                 tx[1] = (byte)(~START_BYTE0);
-                tx[2] = (byte)(0x04);
-                tx[3] = (byte)(0x00);
+                tx[2] = 0x04;
+                tx[3] = 0x00;
                 tx[4] = rx[4];
                 tx[5] = rx[5];
                 tx[6] = rx[6];
@@ -580,7 +578,7 @@ namespace A600_4G_01_debugger
                     {
                         btbootStart_cbs();
                     }
-                    bootTxString(("boot_Now"));
+                    bootTxString("boot_Now");
                     Thread.Sleep(20);
                     if (device_search() == 1)
                     {
@@ -598,7 +596,7 @@ namespace A600_4G_01_debugger
             bootthread.Start();
         }
         #endregion
-        #region btbootState_cb
+        #region btbootRunApp_cb
         /// <summary>
         /// Asks the device to start its application and reports one of three known replies; any
         /// other reply is ignored.
@@ -613,7 +611,7 @@ namespace A600_4G_01_debugger
             Thread thd = new Thread(new ThreadStart(
                 delegate
                 {
-                    bootTxString(("boot_RunApp"));
+                    bootTxString("boot_RunApp");
                     byte[] rx = uartRxLine(new string[] { "\r\n" }, 2000);
                     if (rx == null)
                     {
@@ -622,18 +620,18 @@ namespace A600_4G_01_debugger
                     }
                     if (stringFromBytes(rx) == ("successful" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("运行App！\r\n"));
+                        update.AppendText(bootstateBox, "运行App！\r\n");
                         if (bootStateClear_cb != null)
                             bootStateClear_cb();
                     }
                     if (stringFromBytes(rx) == ("App state is not OK" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("App状态错误！\r\n"));
+                        update.AppendText(bootstateBox, "App状态错误！\r\n");
                         return;
                     }
                     if (stringFromBytes(rx) == ("It is booting now,please wait!" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("升级中，不能运行APP，请稍候！\r\n"));
+                        update.AppendText(bootstateBox, "升级中，不能运行APP，请稍候！\r\n");
                         return;
                     }
                 }));
@@ -668,11 +666,11 @@ namespace A600_4G_01_debugger
                         string str = Encoding.Default.GetString(btTemp);
                         if (str == ("stop failed" + "\r\n"))
                         {
-                            update.AppendText(bootstateBox, ("停止升级失败.\r\n"));
+                            update.AppendText(bootstateBox, "停止升级失败.\r\n");
                         }
                         if (str == ("stop successful" + "\r\n"))
                         {
-                            update.AppendText(bootstateBox, ("停止升级成功.\r\n"));
+                            update.AppendText(bootstateBox, "停止升级成功.\r\n");
                         }
                     }
                     if (btbootStart_cbe != null)
@@ -700,34 +698,34 @@ namespace A600_4G_01_debugger
                 {
                     byte[] btTemp = Encoding.Default.GetBytes("boot_State");
                     bootTxBytes(btTemp, btTemp.Length);
-                    byte[] str = uartRxLine(new string[] { "\r\n" }, 1000);
-                    if (str == null)
+                    byte[] rx = uartRxLine(new string[] { "\r\n" }, 1000);
+                    if (rx == null)
                     {
                         update.AppendText(bootstateBox, "设备响应超时，请重试！\r\n");
                         return;
                     }
-                    string strf = Encoding.Default.GetString(str);
+                    string strf = Encoding.Default.GetString(rx);
                     if (strf == ("state wait loc boot" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("等待本地升级中.\r\n"));
+                        update.AppendText(bootstateBox, "等待本地升级中.\r\n");
                         return;
                     }
                     if (strf == ("state net boot" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("网络升级中.\r\n"));
+                        update.AppendText(bootstateBox, "网络升级中.\r\n");
                         return;
                     }
                     if (strf == ("state 232 boot" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("232升级中.\r\n"));
+                        update.AppendText(bootstateBox, "232升级中.\r\n");
                         return;
                     }
                     if (strf == ("state 485 boot" + "\r\n"))
                     {
-                        update.AppendText(bootstateBox, ("485升级中.\r\n"));
+                        update.AppendText(bootstateBox, "485升级中.\r\n");
                         return;
                     }
-                    update.AppendText(bootstateBox, ("非法的设备或者设备未进入boot状态\r\n"));
+                    update.AppendText(bootstateBox, "非法的设备或者设备未进入boot状态\r\n");
                 }));
             thd.Start();
         }
