@@ -58,14 +58,14 @@ namespace A600_4G_01_debugger
         /// Only the width can be set here; the drop-down style and flat style are applied on every
         /// call.
         /// </summary>
-        public void Add(Control ctl, ComboBox box, int xofst, int yofst, int sizeX, string text, Control parent, ComboBoxStyle style, FlatStyle fatstyle)
+        public void Add(Control ctl, ComboBox box, int xofst, int yofst, int sizeX, string text, Control parent, ComboBoxStyle style, FlatStyle flatStyle)
         {
             box.Parent = parent;
             box.Location = new Point(ctl.Location.X + xofst, ctl.Location.Y + yofst);
             if (sizeX != 0) box.Width = sizeX;
             box.Text = text;
             box.DropDownStyle = style;
-            box.FlatStyle = fatstyle;
+            box.FlatStyle = flatStyle;
         }
     }
 }
