@@ -11,12 +11,12 @@ using Xunit;
 
 namespace A600_CAT1_04_debugger.Tests
 {
-    public class JobTests : IClassFixture<Rig>
+    public class MainFormTests : IClassFixture<Rig>
     {
         private readonly Rig rig;
         private readonly MainForm form;
 
-        public JobTests(Rig r)
+        public MainFormTests(Rig r)
         {
             rig = r;
             form = r.Form;
